@@ -60,6 +60,7 @@ namespace TrayApp
             contextMenu.Items.Add(new ToolStripSeparator());
 
             contextMenu.Items.Add("Modify Assignment", null, OnModifyAssignmentClick);
+            contextMenu.Items.Add("Exit", null, OnExitClick);
 
             trayIcon.ContextMenuStrip = contextMenu;
         }
