@@ -5,6 +5,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using System.Configuration;
 using Microsoft.Win32;
 using System.Linq;
 using System.IO;
@@ -68,7 +69,7 @@ namespace TrayApp
 
                 var deviceUrls = new[]
                 {
-                    $"https://devices-api.example/device/{uuid}.json"
+                    $"{ConfigurationManager.AppSettings["DevicesApiUrl"]}/device/{uuid}.json"
                 };
 
                 var deviceResponseBody = await TryGetResponseFromUrls(deviceUrls);
@@ -117,7 +118,7 @@ namespace TrayApp
 
                 var tenantUrls = new[]
                 {
-                    $"https://devices-api.example/tenant/{tenantUuid}/{tenantUuid}.json"
+                    $"{ConfigurationManager.AppSettings["DevicesApiUrl"]}/tenant/{tenantUuid}/{tenantUuid}.json"
                 };
 
                 var tenantResponseBody = await TryGetResponseFromUrls(tenantUrls);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Drawing;
 using System.IO;
 using System.Net.Http;
@@ -202,7 +203,7 @@ namespace TrayApp
         private async void OnBrowseVersionsClick(object sender, EventArgs e)
         {
             // The tenant id appears both in the path and in the query string.
-            string url = $"https://assignments.example/tenant/{tenantUuid}/edit_json.php?action=list_versions&tenant_uuid={tenantUuid}";
+            string url = $"{ConfigurationManager.AppSettings["AssignmentsUrl"]}/tenant/{tenantUuid}/edit_json.php?action=list_versions&tenant_uuid={tenantUuid}";
 
             // Fetch the versions list
             var versionsResponse = await FetchJsonWithAuthentication(url, false);
@@ -348,7 +349,7 @@ namespace TrayApp
         private async System.Threading.Tasks.Task<bool> RestoreVersion(string versionFilename)
         {
             // The file to restore is sent as the form field "restore_file" in a POST body.
-            string url = $"https://assignments.example/tenant/{tenantUuid}/edit_json.php?action=restore_version&tenant_uuid={tenantUuid}";
+            string url = $"{ConfigurationManager.AppSettings["AssignmentsUrl"]}/tenant/{tenantUuid}/edit_json.php?action=restore_version&tenant_uuid={tenantUuid}";
 
             // Prepare form data
             var content = new FormUrlEncodedContent(new[]
@@ -416,7 +417,7 @@ namespace TrayApp
         {
             try
             {
-                string url = $"https://assignments.example/tenant/{tenantUuid}/{tenantUuid}.json";
+                string url = $"{ConfigurationManager.AppSettings["AssignmentsUrl"]}/tenant/{tenantUuid}/{tenantUuid}.json";
                 // A failed load sets originalJson to null. A later Save then fails while parsing
                 // inside GenerateJsonFromGrid, reports an error there, and sends nothing.
                 originalJson = await FetchJsonWithAuthentication(url, false);
@@ -624,7 +625,7 @@ namespace TrayApp
         {
             // Unlike the list and restore calls, saving sends no "action" parameter. The grid JSON
             // is posted as a UTF-8 body.
-            string url = $"https://assignments.example/tenant/{tenantUuid}/edit_json.php?tenant_uuid={tenantUuid}";
+            string url = $"{ConfigurationManager.AppSettings["AssignmentsUrl"]}/tenant/{tenantUuid}/edit_json.php?tenant_uuid={tenantUuid}";
             var content = new StringContent(updatedJson, Encoding.UTF8, "application/json");
 
             try
