@@ -13,7 +13,6 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web;
 using Newtonsoft.Json.Linq;
 
 namespace ApiServer
@@ -153,7 +152,12 @@ namespace ApiServer
             }
             else if (request.HttpMethod == "POST" && action == "restore_version")
             {
-                string name = HttpUtility.ParseQueryString(body)["restore_file"];
+                // The form body, e.g. restore_file=20240101_120000_0000000.json. System.Web's
+                // parser is left alone: under Mono it swaps the configuration system of the
+                // process for the web one, and the tests host this server in their own process.
+                string name = body.Split('&').Select(pair => pair.Split(new[] { '=' }, 2))
+                    .Where(pair => pair.Length == 2 && pair[0] == "restore_file")
+                    .Select(pair => Uri.UnescapeDataString(pair[1].Replace('+', ' '))).FirstOrDefault();
                 string source = name == null ? null : Path.Combine(versions, name);
                 if (source == null || Path.GetFileName(name) != name || !File.Exists(source))
                 {
