@@ -9,6 +9,24 @@ namespace TrayApp.Tests
 {
     public class FormTests
     {
+        /// <summary>
+        /// Runs a test body with the tray started and its Modify Assignment form open; Ui.Run
+        /// closes the form afterwards.
+        /// </summary>
+        private static void WithForm(Func<Installation, TrayApplicationContext, ModifyAssignmentForm, Task> body)
+        {
+            using (var installation = new Installation())
+            {
+                Ui.Run(async () =>
+                {
+                    using (var tray = await TrayTests.StartTray())
+                    {
+                        await body(installation, tray, await OpenForm(tray));
+                    }
+                });
+            }
+        }
+
         /// <summary>Opens the form through the tray's menu item and waits for its grid to load.</summary>
         private static async Task<ModifyAssignmentForm> OpenForm(TrayApplicationContext tray)
         {
@@ -33,174 +51,137 @@ namespace TrayApp.Tests
                 .Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => c.Value?.ToString()).ToArray()).ToArray();
         }
 
+        private static async Task Save(Form form)
+        {
+            Ui.Click(form, "Save");
+            await Ui.Until(() => Ui.Messages.Contains("Assignment updated successfully."));
+        }
+
+        private static Task<Form> BrowseVersions(Form form)
+        {
+            Ui.Click(form, "Browse Versions");
+            return Ui.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Select Version to Restore" && f.Visible));
+        }
+
+        private static string VersionsFolder(Installation installation)
+        {
+            return Path.Combine(Path.GetDirectoryName(installation.TenantFile), "versions");
+        }
+
         [Fact]
         public void ModifyAssignmentShowsTheServersMachines()
         {
-            using (new Installation())
+            WithForm((installation, tray, form) =>
             {
-                Ui.Run(async () =>
+                Assert.Equal(new[]
                 {
-                    using (var tray = await TrayTests.StartTray())
-                    {
-                        var form = await OpenForm(tray);
-                        Assert.Equal(new[]
-                        {
-                            new[] { Environment.MachineName, "alice", "this-pc.local" },
-                            new[] { "OTHER-PC", "bob, carol", "other-pc.local" }
-                        }, Rows(form));
-                        form.Close();
-                    }
-                });
-            }
+                    new[] { Environment.MachineName, "alice", "this-pc.local" },
+                    new[] { "OTHER-PC", "bob, carol", "other-pc.local" }
+                }, Rows(form));
+                return Task.CompletedTask;
+            });
         }
 
         [Fact]
         public void SaveSendsTheEditedGrid()
         {
-            using (var installation = new Installation())
+            WithForm(async (installation, tray, form) =>
             {
-                Ui.Run(async () =>
-                {
-                    using (var tray = await TrayTests.StartTray())
-                    {
-                        var form = await OpenForm(tray);
-                        Grid(form).Rows[0].Cells[1].Value = " dave ,erin,, ";
-                        Ui.Click(form, "Save");
-                        await Ui.Until(() => Ui.Messages.Contains("Assignment updated successfully."));
+                Grid(form).Rows[0].Cells[1].Value = " dave ,erin,, ";
+                await Save(form);
 
-                        var machines = installation.ServerMachines();
-                        Assert.Equal(new[] { "dave", "erin" }, machines[0]["assignedUsers"].ToObject<string[]>());
-                        Assert.Equal("this-pc.local", (string)machines[0]["dns"]);
-                        Assert.Equal(new[] { "bob", "carol" }, machines[1]["assignedUsers"].ToObject<string[]>());
-                        form.Close();
-                    }
-                });
-            }
+                var machines = installation.ServerMachines();
+                Assert.Equal(new[] { "dave", "erin" }, machines[0]["assignedUsers"].ToObject<string[]>());
+                Assert.Equal("this-pc.local", (string)machines[0]["dns"]);
+                Assert.Equal(new[] { "bob", "carol" }, machines[1]["assignedUsers"].ToObject<string[]>());
+            });
         }
 
         [Fact]
         public void DeleteSelectedRowDropsItFromGridAndSave()
         {
-            using (var installation = new Installation())
+            WithForm(async (installation, tray, form) =>
             {
-                Ui.Run(async () =>
-                {
-                    using (var tray = await TrayTests.StartTray())
-                    {
-                        var form = await OpenForm(tray);
-                        Grid(form).ClearSelection();
-                        Grid(form).Rows[1].Selected = true;
-                        Ui.Click(form, "Delete Selected Row");
-                        await Ui.Until(() => Rows(form).Length == 1);
-                        Assert.Equal(Environment.MachineName, Rows(form)[0][0]);
+                Grid(form).ClearSelection();
+                Grid(form).Rows[1].Selected = true;
+                Ui.Click(form, "Delete Selected Row");
+                await Ui.Until(() => Rows(form).Length == 1);
+                Assert.Equal(Environment.MachineName, Rows(form)[0][0]);
 
-                        Ui.Click(form, "Save");
-                        await Ui.Until(() => Ui.Messages.Contains("Assignment updated successfully."));
-                        Assert.Equal(new[] { Environment.MachineName }, installation.ServerMachines().Select(m => (string)m["machineName"]));
-                        form.Close();
-                    }
-                });
-            }
+                await Save(form);
+                Assert.Equal(new[] { Environment.MachineName }, installation.ServerMachines().Select(m => (string)m["machineName"]));
+            });
         }
 
         [Fact]
         public void RestoringASavedVersionBringsTheOldMachinesBack()
         {
-            using (var installation = new Installation())
+            WithForm(async (installation, tray, form) =>
             {
-                Ui.Run(async () =>
-                {
-                    using (var tray = await TrayTests.StartTray())
-                    {
-                        var form = await OpenForm(tray);
-                        Grid(form).Rows[0].Cells[1].Value = "dave";
-                        Ui.Click(form, "Save");
-                        await Ui.Until(() => Ui.Messages.Contains("Assignment updated successfully."));
-                        string version = Path.GetFileName(Directory.GetFiles(Path.Combine(Path.GetDirectoryName(installation.TenantFile), "versions")).Single());
+                Grid(form).Rows[0].Cells[1].Value = "dave";
+                await Save(form);
+                string version = Path.GetFileName(Directory.GetFiles(VersionsFolder(installation)).Single());
 
-                        Ui.Click(form, "Browse Versions");
-                        var versions = await Ui.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Select Version to Restore" && f.Visible));
-                        var list = Ui.Find<ListBox>(versions).Single();
-                        Assert.EndsWith(" - " + version, (string)Assert.Single(list.Items));
-                        list.SelectedIndex = 0;
-                        Ui.Click(versions, "Restore");
-                        await Ui.Until(() => versions.IsDisposed && Rows(form)[0][1] == "alice");
+                var versions = await BrowseVersions(form);
+                var list = Ui.Find<ListBox>(versions).Single();
+                Assert.EndsWith(" - " + version, (string)Assert.Single(list.Items));
+                list.SelectedIndex = 0;
+                Ui.Click(versions, "Restore");
+                await Ui.Until(() => versions.IsDisposed && Rows(form)[0][1] == "alice");
 
-                        Assert.Contains("Version restored successfully.", Ui.Messages);
-                        Assert.Equal("alice", (string)installation.ServerMachines()[0]["assignedUsers"][0]);
-                        form.Close();
-                    }
-                });
-            }
+                Assert.Contains("Version restored successfully.", Ui.Messages);
+                Assert.Equal("alice", (string)installation.ServerMachines()[0]["assignedUsers"][0]);
+            });
         }
 
         [Fact]
         public void SaveSendsNothingForARowWithoutNameOrDns()
         {
-            using (var installation = new Installation())
+            WithForm(async (installation, tray, form) =>
             {
-                Ui.Run(async () =>
-                {
-                    using (var tray = await TrayTests.StartTray())
-                    {
-                        string before = File.ReadAllText(installation.TenantFile);
-                        var form = await OpenForm(tray);
-                        var cells = Grid(form).Rows[1].Cells;
-                        cells[0].Value = " ";
-                        Ui.Click(form, "Save");
-                        await Ui.Until(() => Ui.Messages.Contains("Machine Name cannot be empty."));
-                        cells[0].Value = "OTHER-PC";
-                        cells[2].Value = null;
-                        Ui.Click(form, "Save");
-                        await Ui.Until(() => Ui.Messages.Contains("IP/DNS cannot be empty."));
-                        Assert.Equal(before, File.ReadAllText(installation.TenantFile));
-                        form.Close();
-                    }
-                });
-            }
+                string before = File.ReadAllText(installation.TenantFile);
+                var cells = Grid(form).Rows[1].Cells;
+                cells[0].Value = " ";
+                Ui.Click(form, "Save");
+                await Ui.Until(() => Ui.Messages.Contains("Machine Name cannot be empty."));
+                cells[0].Value = "OTHER-PC";
+                cells[2].Value = null;
+                Ui.Click(form, "Save");
+                await Ui.Until(() => Ui.Messages.Contains("IP/DNS cannot be empty."));
+                Assert.Equal(before, File.ReadAllText(installation.TenantFile));
+            });
         }
 
         [Fact]
         public void TheServersRefusalsReachTheUser()
         {
-            using (var installation = new Installation())
+            WithForm(async (installation, tray, form) =>
             {
-                Ui.Run(async () =>
-                {
-                    using (var tray = await TrayTests.StartTray())
-                    {
-                        // A restore of a version that the server no longer holds.
-                        var form = await OpenForm(tray);
-                        Ui.Click(form, "Save");
-                        await Ui.Until(() => Ui.Messages.Contains("Assignment updated successfully."));
-                        string versionsFolder = Path.Combine(Path.GetDirectoryName(installation.TenantFile), "versions");
-                        string version = Path.GetFileName(Directory.GetFiles(versionsFolder).Single());
-                        Ui.Click(form, "Browse Versions");
-                        var versions = await Ui.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Select Version to Restore" && f.Visible));
-                        File.Delete(Path.Combine(versionsFolder, version));
-                        Ui.Find<ListBox>(versions).Single().SelectedIndex = 0;
-                        Ui.Click(versions, "Restore");
-                        await Ui.Until(() => Ui.Messages.Contains("Failed to restore the selected version."));
-                        Assert.Contains("Failed to restore version: Version not found: " + version, Ui.Messages);
-                        versions.Close();
-                        form.Close();
+                // A restore of a version that the server no longer holds.
+                await Save(form);
+                string version = Directory.GetFiles(VersionsFolder(installation)).Single();
+                var versions = await BrowseVersions(form);
+                File.Delete(version);
+                Ui.Find<ListBox>(versions).Single().SelectedIndex = 0;
+                Ui.Click(versions, "Restore");
+                await Ui.Until(() => Ui.Messages.Contains("Failed to restore the selected version."));
+                Assert.Contains("Failed to restore version: Version not found: " + Path.GetFileName(version), Ui.Messages);
+                versions.Close();
+                form.Close();
 
-                        // A tenant file without machines.
-                        File.WriteAllText(installation.TenantFile, "{ \"tenantName\": \"Test tenant\" }");
-                        form = await OpenForm(tray);
-                        Assert.Contains("Unexpected JSON format: 'machines' data is missing.", Ui.Messages);
-                        Assert.Empty(Rows(form));
-                        form.Close();
+                // A tenant file without machines.
+                File.WriteAllText(installation.TenantFile, "{ \"tenantName\": \"Test tenant\" }");
+                form = await OpenForm(tray);
+                Assert.Contains("Unexpected JSON format: 'machines' data is missing.", Ui.Messages);
+                Assert.Empty(Rows(form));
+                form.Close();
 
-                        // Wrong credentials.
-                        Installation.SetRegistry("api_password", "wrong");
-                        form = await OpenForm(tray);
-                        Assert.Contains("Failed to fetch data from the server. Status Code: Unauthorized", Ui.Messages);
-                        Assert.Empty(Rows(form));
-                        form.Close();
-                    }
-                });
-            }
+                // Wrong credentials.
+                Installation.SetRegistry("api_password", "wrong");
+                form = await OpenForm(tray);
+                Assert.Contains("Failed to fetch data from the server. Status Code: Unauthorized", Ui.Messages);
+                Assert.Empty(Rows(form));
+            });
         }
     }
 }
