@@ -22,51 +22,36 @@ namespace TrayApp.Tests
     {
         public static readonly List<string> Messages = new List<string>();
 
-        private static readonly object startLock = new object();
-        private static SynchronizationContext context;
+        private static readonly SynchronizationContext context = StartThread();
 
-        /// <summary>Starts the thread on first use; a failure to start ends the test, not the run.</summary>
-        private static SynchronizationContext Context
+        private static SynchronizationContext StartThread()
         {
-            get
+            var started = new TaskCompletionSource<SynchronizationContext>();
+            var thread = new Thread(() =>
             {
-                lock (startLock)
+                try
                 {
-                    if (context == null)
-                    {
-                        var started = new TaskCompletionSource<SynchronizationContext>();
-                        var thread = new Thread(() =>
-                        {
-                            try
-                            {
-                                var created = new WindowsFormsSynchronizationContext();
-                                SynchronizationContext.SetSynchronizationContext(created);
-                                started.SetResult(created);
-                            }
-                            catch (Exception ex)
-                            {
-                                started.SetException(ex);
-                                return;
-                            }
-                            Application.Run();
-                        }) { IsBackground = true };
-                        thread.SetApartmentState(ApartmentState.STA);
-                        thread.Start();
-                        if (!started.Task.Wait(TimeSpan.FromSeconds(30)))
-                        {
-                            throw new TimeoutException("The Windows Forms thread did not start within 30 s.");
-                        }
-                        context = started.Task.Result;
-                    }
-                    return context;
+                    var created = new WindowsFormsSynchronizationContext();
+                    SynchronizationContext.SetSynchronizationContext(created);
+                    started.SetResult(created);
                 }
-            }
+                catch (Exception ex)
+                {
+                    // Ends the tests with the reason, such as no display, instead of a hang.
+                    started.SetException(ex);
+                    return;
+                }
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return started.Task.Result;
         }
 
         public static void Run(Func<Task> body)
         {
             var done = new TaskCompletionSource<bool>();
-            Context.Post(async _ =>
+            context.Post(async _ =>
             {
                 Messages.Clear();
                 var answerer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -138,13 +123,13 @@ namespace TrayApp.Tests
         /// </summary>
         public static void Click(ToolStripItem item)
         {
-            Context.Post(_ => item.PerformClick(), null);
+            context.Post(_ => item.PerformClick(), null);
         }
 
         public static void Click(Control root, string text)
         {
             Button button = Find<Button>(root).Single(b => b.Text == text);
-            Context.Post(_ => button.PerformClick(), null);
+            context.Post(_ => button.PerformClick(), null);
         }
 
         public static IEnumerable<T> Find<T>(Control root) where T : Control
