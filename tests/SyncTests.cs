@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using Xunit;
 using static TrayApp.Tests.Installation;
 
@@ -20,10 +19,7 @@ namespace TrayApp.Tests
                 service.Start();
                 try
                 {
-                    for (int i = 0; i < 200 && Owner != "erin"; i++)
-                    {
-                        Thread.Sleep(50);
-                    }
+                    Ui.Run(() => Ui.Until(() => Owner == "erin"));
                     Assert.Equal("erin", Owner);
                 }
                 finally
