@@ -171,6 +171,11 @@ namespace TrayApp
         {
             // Get the current machine's hostname
             string hostname = Environment.MachineName;
+            if (tenantInfo.machines == null)
+            {
+                Logger.Log("No machines found in tenant info.");
+                return;
+            }
             Logger.Log("Machines in tenant info: " + string.Join(", ", tenantInfo.machines.Select(m => m.machineName)));
 
             // Find matching machine
@@ -403,9 +408,10 @@ namespace TrayApp
             try
             {
                 EnsureCacheDirectoryExists();
-                // The tenant UUID becomes the file name. For example, "abc" is stored as
+                // The last path segment of the tenant UUID becomes the file name, so the file stays
+                // in the cache folder. For example, "abc" is stored as
                 // C:\ProgramData\Melviren\Cache\abc.json.
-                string cacheFilePath = @"C:\ProgramData\Melviren\Cache\" + tenantUUID + ".json";
+                string cacheFilePath = @"C:\ProgramData\Melviren\Cache\" + Path.GetFileName(tenantUUID) + ".json";
                 File.WriteAllText(cacheFilePath, tenantInfoJson);
                 Logger.Log("Tenant info cached successfully at: " + cacheFilePath);
             }
@@ -421,7 +427,7 @@ namespace TrayApp
         {
             try
             {
-                string cacheFilePath = @"C:\ProgramData\Melviren\Cache\" + tenantUUID + ".json";
+                string cacheFilePath = @"C:\ProgramData\Melviren\Cache\" + Path.GetFileName(tenantUUID) + ".json";
                 if (File.Exists(cacheFilePath))
                 {
                     var cachedTenantInfo = File.ReadAllText(cacheFilePath);

@@ -20,14 +20,13 @@ namespace TrayApp
         private ToolStripMenuItem hostnameMenuItem;
 
         /// <summary>
-        /// The icon file is loaded from the current working directory, so starting the app from
-        /// another folder makes this constructor throw.
+        /// The icon file is loaded from the application folder, whatever the working directory.
         /// </summary>
         public TrayApplicationContext()
         {
             trayIcon = new NotifyIcon()
             {
-                Icon = new Icon("favicon.ico"),
+                Icon = new Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "favicon.ico")),
                 Visible = true,
                 Text = "Loading..."
             };

@@ -38,11 +38,17 @@ namespace TrayApp.Tests
                 {
                     // With no tenant id for the fetcher to read, the device file names the tenant.
                     string device = Guid.NewGuid().ToString();
-                    Directory.CreateDirectory(Path.Combine(installation.Data, "device"));
-                    File.WriteAllText(Path.Combine(installation.Data, "device", device + ".json"), $"{{ \"tenantUUID\": \"{installation.Tenant}\" }}");
+                    string deviceFile = Path.Combine(installation.Data, "device", device + ".json");
+                    Directory.CreateDirectory(Path.GetDirectoryName(deviceFile));
+                    File.WriteAllText(deviceFile, $"{{ \"tenantUUID\": \"{installation.Tenant}\" }}");
                     SetRegistry("tenant_uuid", null);
                     var viaDevice = await DeviceInfoFetcher.FetchDeviceInfo(device);
                     Assert.Equal(new[] { Environment.MachineName, "OTHER-PC" }, viaDevice.machines.Select(m => m.machineName));
+
+                    // A tenant id with path segments is cached under its last one, in the cache folder.
+                    File.WriteAllText(deviceFile, $"{{ \"tenantUUID\": \"x/../{installation.Tenant}\" }}");
+                    File.Delete(@"C:\ProgramData\Melviren\Cache\" + installation.Tenant + ".json");
+                    await DeviceInfoFetcher.FetchDeviceInfo(device);
 
                     // That fetch was cached; with the server down the cache serves.
                     installation.StopServer();

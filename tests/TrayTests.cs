@@ -45,18 +45,28 @@ namespace TrayApp.Tests
         [Fact]
         public void TrayStartShowsAndWritesTheAssignedUser()
         {
-            using (new Installation())
+            using (var installation = new Installation())
             {
-                Ui.Run(async () =>
+                // Started at logon, the working directory is not the application folder.
+                string folder = Environment.CurrentDirectory;
+                Environment.CurrentDirectory = installation.Data;
+                try
                 {
-                    using (var tray = await StartTray())
+                    Ui.Run(async () =>
                     {
-                        Assert.Equal("User: alice", Status(tray));
-                        Assert.Equal("Assigned User: alice", Item(tray, "Assigned User").Text);
-                        Assert.Equal($"Hostname: {Environment.MachineName}", Item(tray, "Hostname").Text);
-                        Assert.Equal("alice", Owner);
-                    }
-                });
+                        using (var tray = await StartTray())
+                        {
+                            Assert.Equal("User: alice", Status(tray));
+                            Assert.Equal("Assigned User: alice", Item(tray, "Assigned User").Text);
+                            Assert.Equal($"Hostname: {Environment.MachineName}", Item(tray, "Hostname").Text);
+                            Assert.Equal("alice", Owner);
+                        }
+                    });
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = folder;
+                }
             }
         }
 
@@ -103,6 +113,8 @@ namespace TrayApp.Tests
                         File.WriteAllText(installation.TenantFile, "{ \"tenantName\": \"Test tenant\" }");
                         await Refresh(tray);
                         Assert.Equal("Error during sync.", Status(tray));
+                        // The fetcher hands such a tenant back without machines; the tray's own check fails.
+                        Assert.Null((await DeviceInfoFetcher.FetchDeviceInfo(installation.Tenant)).machines);
 
                         // A tenant that was never fetched has no cache to fall back on.
                         installation.StopServer();
