@@ -106,8 +106,8 @@ namespace TrayApp
         }
 
         /// <summary>
-        /// A fresh download always overwrites the cache. The cache is read only when every URL
-        /// fails, so it holds the last good response.
+        /// A fresh download that deserializes overwrites the cache. The cache is read only when
+        /// every URL fails, so it holds the last good response.
         /// </summary>
         private static async Task<DeviceInfo> FetchTenantInfo(string tenantUuid)
         {
@@ -136,9 +136,13 @@ namespace TrayApp
                 }
                 else
                 {
-                    // Cache the tenant info JSON if fetched successfully
+                    // Cache the tenant info JSON if fetched successfully and it deserializes, so a
+                    // broken body does not replace the last good one
                     Logger.Log("Tenant info fetched successfully, caching it.");
-                    SaveTenantInfoToCache(tenantUuid, tenantResponseBody);
+                    if (JsonConvert.DeserializeObject<DeviceInfo>(tenantResponseBody) != null)
+                    {
+                        SaveTenantInfoToCache(tenantUuid, tenantResponseBody);
+                    }
                 }
 
                 tenantInfo = JsonConvert.DeserializeObject<DeviceInfo>(tenantResponseBody);

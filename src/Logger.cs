@@ -12,6 +12,7 @@ namespace TrayApp
     public static class Logger
     {
         private static string logFile;
+        private static readonly object logLock = new object();
         private static string logDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Melviren", "BrokerAgent", "logs");
 
         // Store the latest status
@@ -59,19 +60,21 @@ namespace TrayApp
         {
             try
             {
-                // Switches to a new file when the date rolls over. The date is read again on the
-                // timestamp line below, so a message logged right at midnight can land in the
-                // previous day's file.
-                if (!logFile.Contains(DateTime.Now.ToString("yyyy-MM-dd")))
+                // Switches to a new file when the date rolls over. The file check and the
+                // timestamp read the same time, so a message at midnight stays with its date.
+                var now = DateTime.Now;
+                if (!logFile.Contains(now.ToString("yyyy-MM-dd")))
                 {
                     UpdateLogFile();
                 }
-                var logMessage = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} - {message}";
+                var logMessage = $"{now:yyyy-MM-dd HH:mm:ss} - {message}";
                 // LastStatus is updated even if the append below fails.
                 LastStatus = message; // Update the latest status
-                // No lock is taken, and timer runs can overlap. Two appends at the same moment can
-                // fail with a sharing error, and that message is then lost.
-                File.AppendAllText(logFile, logMessage + Environment.NewLine);
+                // Timer runs can overlap, so appends take turns.
+                lock (logLock)
+                {
+                    File.AppendAllText(logFile, logMessage + Environment.NewLine);
+                }
                 Debug.WriteLine($"[DEBUG] Log written: {logMessage}");
             }
             catch (Exception ex)

@@ -732,6 +732,13 @@ namespace TrayApp
                 components.Dispose();
             }
             base.Dispose(disposing);
+            // The fonts go last, after the controls that use them.
+            if (disposing)
+            {
+                jsonGridView.ColumnHeadersDefaultCellStyle.Font.Dispose();
+                customFont?.Dispose();
+                privateFonts.Dispose();
+            }
         }
 
         private void InitializeComponent()

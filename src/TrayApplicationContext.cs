@@ -80,6 +80,7 @@ namespace TrayApp
             ModifyAssignmentForm modifyAssignmentForm = new ModifyAssignmentForm(tenantUuid);
             await modifyAssignmentForm.LoadJsonAsync();
             modifyAssignmentForm.ShowDialog(); // Show the dialog
+            modifyAssignmentForm.Dispose(); // ShowDialog does not dispose the form on close
         }
 
         /// <summary>
