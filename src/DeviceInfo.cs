@@ -202,7 +202,6 @@ namespace TrayApp
                     if (!string.IsNullOrEmpty(assignedUser))
                     {
                         string registryPath = @"S-1-5-18\Software\GSettings\com\nicesoftware\dcv\session-management\automatic-console-session";
-                        string valueData = assignedUser; // Use the first assigned user as the value for owner
 
                         // Write 'owner' value to the registry using RegistryKey.OpenBaseKey()
                         try
@@ -214,8 +213,8 @@ namespace TrayApp
                             {
                                 if (key != null)
                                 {
-                                    key.SetValue("owner", valueData); // owner gets the assigned user value
-                                    Logger.Log("Registry value 'owner' set successfully: " + valueData);
+                                    key.SetValue("owner", assignedUser); // owner gets the assigned user value
+                                    Logger.Log("Registry value 'owner' set successfully: " + assignedUser);
                                 }
                                 else
                                 {
@@ -329,10 +328,9 @@ namespace TrayApp
 
                         // Log retrieved values for debugging
                         var sanitizedUsername = username != null && username.Length > 3 ? username.Substring(0, 3) + "****" : "****";
-                        var sanitizedApiKey = "****";
 
                         Logger.Log($"Authentication details retrieved from registry. Username: {sanitizedUsername}");
-                        Logger.Log($"Password: {sanitizedApiKey}");
+                        Logger.Log("Password: ****");
                     }
                     else
                     {

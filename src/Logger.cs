@@ -91,7 +91,7 @@ namespace TrayApp
                 var todayDate = DateTime.Now.ToString("yyyy-MM-dd");
                 var todayLogFile = Path.Combine(logDirectory, $"BrokerAgent_{todayDate}.log");
 
-                return (todayLogFile);
+                return todayLogFile;
             }
             catch (Exception ex)
             {
