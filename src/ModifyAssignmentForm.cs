@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Drawing;
+using System.Drawing.Text;
 using System.IO;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -32,7 +35,7 @@ namespace TrayApp
         private Font customFont;
 
         // For managing custom fonts
-        private System.Drawing.Text.PrivateFontCollection privateFonts = new System.Drawing.Text.PrivateFontCollection();
+        private PrivateFontCollection privateFonts = new PrivateFontCollection();
 
         public ModifyAssignmentForm(string tenantUuid)
         {
@@ -346,7 +349,7 @@ namespace TrayApp
         /// <summary>
         /// Handles the Restore Version action by sending a POST request.
         /// </summary>
-        private async System.Threading.Tasks.Task<bool> RestoreVersion(string versionFilename)
+        private async Task<bool> RestoreVersion(string versionFilename)
         {
             // The file to restore is sent as the form field "restore_file" in a POST body.
             string url = $"{ConfigurationManager.AppSettings["AssignmentsUrl"]}/tenant/{tenantUuid}/edit_json.php?action=restore_version&tenant_uuid={tenantUuid}";
@@ -413,7 +416,7 @@ namespace TrayApp
             }
         }
 
-        public async System.Threading.Tasks.Task LoadJsonAsync()
+        public async Task LoadJsonAsync()
         {
             try
             {
@@ -442,7 +445,7 @@ namespace TrayApp
         /// Returns the response body, or null once the user has already been shown why. Callers
         /// only need to check for null.
         /// </summary>
-        private async System.Threading.Tasks.Task<string> FetchJsonWithAuthentication(string url, bool isPost)
+        private async Task<string> FetchJsonWithAuthentication(string url, bool isPost)
         {
             Logger.Log("Attempting to fetch JSON from URL: " + url);
             // Credentials are read again for every request, so a change takes effect without
@@ -456,7 +459,7 @@ namespace TrayApp
                 // Basic credentials are base64 of "user:password", for example "admin:pw" gives
                 // "YWRtaW46cHc=". Encoding.ASCII turns any non-ASCII character into '?'.
                 string encodedCredentials = Convert.ToBase64String(Encoding.ASCII.GetBytes(credentials));
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", encodedCredentials);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
                 Logger.Log("Using Basic Authentication for request.");
             }
             else
@@ -621,7 +624,7 @@ namespace TrayApp
             }
         }
 
-        private async System.Threading.Tasks.Task SaveJsonToServer(string updatedJson)
+        private async Task SaveJsonToServer(string updatedJson)
         {
             // Unlike the list and restore calls, saving sends no "action" parameter. The grid JSON
             // is posted as a UTF-8 body.
@@ -670,7 +673,7 @@ namespace TrayApp
         /// Returns the response only for a success status code. On null the user has already seen a
         /// message, so callers must not show the HTTP error again.
         /// </summary>
-        private async System.Threading.Tasks.Task<HttpResponseMessage> SendHttpRequestAsync(string url, HttpContent content, bool isPost)
+        private async Task<HttpResponseMessage> SendHttpRequestAsync(string url, HttpContent content, bool isPost)
         {
             var (username, password) = DeviceInfoFetcher.GetAuthDetailsFromRegistry();
             var request = new HttpRequestMessage(isPost ? HttpMethod.Post : HttpMethod.Get, url);
@@ -685,7 +688,7 @@ namespace TrayApp
             {
                 string credentials = username + ":" + password;
                 string encodedCredentials = Convert.ToBase64String(Encoding.ASCII.GetBytes(credentials));
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", encodedCredentials);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
                 Logger.Log("Using Basic Authentication for request.");
             }
             else
