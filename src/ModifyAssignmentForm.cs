@@ -53,7 +53,6 @@ namespace TrayApp
                 this.Font = customFont;
             }
 
-            // Existing styling
             this.StartPosition = FormStartPosition.CenterScreen;
             // These values override the size and title set in InitializeComponent, so they must
             // stay after that call.
@@ -66,7 +65,6 @@ namespace TrayApp
             if (File.Exists(faviconPath))
                 this.Icon = new Icon(faviconPath);
 
-            // Improved UI Appearance
             this.BackColor = Color.FromArgb(245, 245, 245); // Light gray background
 
             // Initialize components
