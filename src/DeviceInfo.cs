@@ -139,13 +139,15 @@ namespace TrayApp
                     // Cache the tenant info JSON if fetched successfully and it deserializes, so a
                     // broken body does not replace the last good one
                     Logger.Log("Tenant info fetched successfully, caching it.");
-                    if (JsonConvert.DeserializeObject<DeviceInfo>(tenantResponseBody) != null)
+                    tenantInfo = JsonConvert.DeserializeObject<DeviceInfo>(tenantResponseBody);
+                    if (tenantInfo != null)
                     {
                         SaveTenantInfoToCache(tenantUuid, tenantResponseBody);
                     }
                 }
 
-                tenantInfo = JsonConvert.DeserializeObject<DeviceInfo>(tenantResponseBody);
+                // A fresh body has been deserialized above; a cached one is deserialized here.
+                tenantInfo = tenantInfo ?? JsonConvert.DeserializeObject<DeviceInfo>(tenantResponseBody);
                 if (tenantInfo != null)
                 {
                     Logger.Log("Tenant info deserialization successful.");
